@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace DaltaNex.Util.Json {
+    /// <summary>
+    ///     This class provides conversion logic for serializing and de-serializing
+    ///     an object of type "KeyValuePair" to something that does not crash Salesforce all
+    ///     the time.  By default, if passing a list of objects of type KeyValuePair to Salesforce,
+    ///     it can cause issues with INSERT and UPDATE operations.  The serialized JSON
+    ///     is not able to be converted and thus the SF REST API fails.
+    ///     It will do this if the key is a number.  So, .. well .. this will fix that.
+    /// </summary>
+    public partial class KeyValuePairJsonConverter : JsonConverter {
+        /// <summary>
+        /// Each pair becomes its own one-property object, as in [{"k1":"v1"},{"k2":"v2"}]; anything
+        /// other than a string-to-string list writes an empty array.
+        /// </summary>
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
+            var l = value as List<KeyValuePair<string, string>>;
+            writer.WriteStartArray();
+            if (l != null)
+                foreach (var v in l) {
+                    writer.WriteStartObject();
+                    writer.WritePropertyName(v.Key);
+                    writer.WriteValue(v.Value);
+                    writer.WriteEndObject();
+                }
+
+            writer.WriteEndArray();
+        }
+
+        /// <summary>
+        /// Only the string-to-object list type is claimed here, while WriteJson reads a
+        /// string-to-string list.
+        /// </summary>
+        public override bool CanConvert(Type objectType) =>
+            objectType == typeof(List<KeyValuePair<string, object>>);
+    }
+}
