@@ -16,6 +16,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Math.EC;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.Encoders;
+using ECPoint = Org.BouncyCastle.Math.EC.ECPoint;
 
 namespace DaltaNex.Encryption
 {

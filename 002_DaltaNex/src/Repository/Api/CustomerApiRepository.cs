@@ -17,6 +17,16 @@ namespace DaltaNex.Repository.Api
         {
         }
 
+        public Task<Customer> Insert(Customer document)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<List<Customer>> GetAll()
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// includeSecrets is not used here; the reply goes through JsonToModel, so a bad reply
         /// yields null.

@@ -64,7 +64,7 @@ namespace DaltaNex.Util.IO {
                 Logger.Debug("File {id}, downloded to {path}", details.Id, details.Path);
                 return true;
             }
-            catch (Exception) {
+            catch (System.Exception) {
                 return false;
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace DaltaNex.Util.Json {
     /// <summary>
@@ -28,6 +29,17 @@ namespace DaltaNex.Util.Json {
                 }
 
             writer.WriteEndArray();
+        }
+
+        /// <summary>
+        /// Reads the array that WriteJson writes back into a list, one pair per property.
+        /// </summary>
+        public override object ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) {
+            var list = new List<KeyValuePair<string, object>>();
+            foreach (var item in JArray.Load(reader).Children<JObject>())
+                foreach (var property in item.Properties())
+                    list.Add(new KeyValuePair<string, object>(property.Name, property.Value.ToObject<object>()));
+            return list;
         }
 
         /// <summary>
