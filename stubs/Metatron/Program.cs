@@ -1,0 +1,257 @@
+// Stand-in for the ZENMEREX document service, which can't be had here: a small ASP.NET Core
+// service that serves only what DaltaNex and the desktop call. It loads seed.json (a customer,
+// its users, toggles and documents) and keeps every change in memory while it runs. It is also the
+// plain stand-in for the sign-in services (it issues the tokens that device registration takes).
+// Start it with `dotnet run --project stubs/Metatron`; it listens on http://127.0.0.1:5080 unless
+// --urls says otherwise.
+using System.Text.Json.Nodes;
+
+namespace Metatron;
+
+public static class Program
+{
+    private const string DeviceHeader = "x-zenmerex-device";
+    private const string SignatureHeader = "x-zenmerex-signature";
+
+    /// <summary>
+    /// Paths that no device signs: sign-in and registration come before a device exists, and
+    /// files are fetched and posted by plain URL, as from a file store.
+    /// </summary>
+    private static readonly string[] UnsignedPaths = ["/login", "/device/register", "/files"];
+
+    public static void Main(string[] args) => Build(args).Run();
+
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (builder.Configuration["urls"] == null)
+            builder.WebHost.UseUrls("http://127.0.0.1:5080");
+        var app = builder.Build();
+        var store = new Store(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        // One request at a time, so that the in-memory store needs no other lock.
+        var gate = new SemaphoreSlim(1);
+
+        app.Use(async (context, next) =>
+        {
+            await gate.WaitAsync();
+            try
+            {
+                var path = context.Request.Path.Value ?? "/";
+                if (!UnsignedPaths.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+                {
+                    context.Request.EnableBuffering();
+                    var body = await new StreamReader(context.Request.Body, leaveOpen: true).ReadToEndAsync();
+                    context.Request.Body.Position = 0;
+                    var device = store.Verify(context.Request.Headers[DeviceHeader], context.Request.Headers[SignatureHeader], path, body);
+                    if (device == null)
+                    {
+                        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                        return;
+                    }
+
+                    context.Items["device"] = device;
+                }
+
+                await next();
+            }
+            finally
+            {
+                gate.Release();
+            }
+        });
+
+        app.MapPost("login", (JsonObject body) =>
+        {
+            var user = store.UserByEmail((string?)body["email"]);
+            if (user == null || (string?)user["password"] != (string?)body["password"])
+                return Results.Unauthorized();
+            var userId = (string)user["id"]!;
+            return Results.Json(new JsonObject { ["id"] = userId, ["Token"] = store.IssueToken(userId) });
+        });
+
+        app.MapPost("device/register", (JsonObject body) =>
+        {
+            var details = body["details"] as JsonObject;
+            var userId = store.UserOfToken((string?)details?["token"], (string?)body["auth_type"]);
+            if (userId == null)
+                return Results.Unauthorized();
+            try
+            {
+                var (device, pky) = store.Register((string)body["public_key"]!, userId, (string?)body["client_uid"] ?? string.Empty);
+                return Results.Json(new JsonObject { ["device_id"] = device.Id, ["pky"] = pky });
+            }
+            catch (Exception e) when (e is FormatException or InvalidCastException or NullReferenceException or System.Security.Cryptography.CryptographicException)
+            {
+                return Results.BadRequest(e.Message);
+            }
+        });
+
+        app.MapGet("device/validate/{id}", (string id, HttpContext context) =>
+        {
+            var device = (Device)context.Items["device"]!;
+            return device.Id != id
+                ? Results.NotFound()
+                : Results.Json(new JsonObject { ["id"] = device.Id, ["code"] = device.ClientUid, ["user_id"] = device.UserId });
+        });
+
+        app.MapGet("user/{id}", (string id, bool? includeSecrets) =>
+        {
+            var user = store.Users.FirstOrDefault(u => (string?)u["id"] == id);
+            return user == null ? Results.NotFound() : Results.Json(store.UserView(user, includeSecrets == true));
+        });
+
+        app.MapGet("customer/toggles", () => Results.Json(store.Toggles));
+
+        app.MapGet("customer/{id}", (string id) =>
+            (string?)store.Customer["id"] == id ? Results.Json(store.Customer) : Results.NotFound());
+
+        app.MapGet("document/{id}", (string id) =>
+            store.Documents.TryGetValue(id, out var document) ? Results.Json(store.DocumentView(document)) : Results.NotFound());
+
+        app.MapPost("document", (JsonObject body, HttpContext context) =>
+        {
+            var data = body["data"] as JsonObject;
+            var baseUrl = $"{context.Request.Scheme}://{context.Request.Host}";
+            switch ((string?)body["action"]?["value"])
+            {
+                case "downloadUrl":
+                    var versionId = (string?)data?["id"];
+                    return versionId != null && store.Versions.ContainsKey(versionId)
+                        ? Results.Json(new JsonObject { ["data"] = $"{baseUrl}/files/{versionId}" })
+                        : Results.NotFound();
+                case "uploadForm":
+                    versionId = (string?)data?["id"];
+                    if (versionId == null || !store.Versions.ContainsKey(versionId))
+                        return Results.NotFound();
+                    var fields = new JsonObject { ["key"] = $"{(string?)data!["prefix"]}{versionId}" };
+                    return Results.Json(new JsonObject { ["data"] = new JsonObject { ["url"] = $"{baseUrl}/files", ["fields"] = fields } });
+                case null:
+                    break;
+                default:
+                    return Results.BadRequest("Unknown action");
+            }
+
+            var id = (string?)body["id"];
+            if (id != null)
+            {
+                if (!store.Documents.TryGetValue(id, out var document))
+                    return Results.NotFound();
+                foreach (var key in new[] { "version_id", "last_saved_on", "last_saved_user_id" })
+                    if (body.ContainsKey(key))
+                        document[key] = body[key]?.DeepClone();
+                return Results.Json(store.DocumentView(document));
+            }
+
+            var inserted = body.DeepClone().AsObject();
+            id = Guid.NewGuid().ToString();
+            var firstVersion = Guid.NewGuid().ToString();
+            inserted["id"] = id;
+            inserted["version_id"] = firstVersion;
+            inserted["customer_id"] = (string?)store.Customer["id"];
+            inserted.Remove("checked_out_state");
+            store.Documents[id] = inserted;
+            store.Versions[firstVersion] = new JsonObject { ["id"] = firstVersion, ["document_id"] = id };
+            store.Files[firstVersion] = [];
+            return Results.Json(store.DocumentView(inserted));
+        });
+
+        app.MapGet("document/version/{id}", (string id) =>
+        {
+            if (!store.Versions.TryGetValue(id, out var version))
+                return Results.NotFound();
+            var view = version.DeepClone().AsObject();
+            view["Document"] = store.DocumentView(store.Documents[(string)version["document_id"]!]);
+            return Results.Json(view);
+        });
+
+        app.MapPost("document/version", (JsonObject body) =>
+        {
+            var documentId = (string?)body["document_id"];
+            if (documentId == null || !store.Documents.TryGetValue(documentId, out var document))
+                return Results.NotFound();
+            var id = Guid.NewGuid().ToString();
+            var version = new JsonObject { ["id"] = id, ["document_id"] = documentId };
+            store.Versions[id] = version;
+            // A new version starts from the bytes of the document's current version.
+            store.Files[id] = store.Files.GetValueOrDefault((string?)document["version_id"] ?? string.Empty, []).ToArray();
+            return Results.Json(version);
+        });
+
+        app.MapPost("document/activity", (JsonObject body) =>
+        {
+            if ((string?)body["action"]?["value"] == "get_activity_array")
+            {
+                var ids = (body["data"]?["data"] as JsonArray ?? []).Select(i => (long)i!);
+                var activities = new JsonArray(ids.Where(store.Activities.ContainsKey)
+                    .Select(i => (JsonNode)store.Activities[i].DeepClone()).ToArray());
+                return Results.Json(new JsonObject { ["data"] = activities });
+            }
+
+            if (body["id"] == null)
+            {
+                var documentId = (string?)body["document_id"];
+                if (documentId == null || !store.Documents.ContainsKey(documentId))
+                    return Results.NotFound();
+                var id = store.Activities.Count == 0 ? 1 : store.Activities.Keys.Max() + 1;
+                var activity = new JsonObject
+                {
+                    ["id"] = id,
+                    ["document_id"] = documentId,
+                    ["user_id"] = body["user_id"]?.DeepClone(),
+                    ["activity_type"] = body["activity_type"]?.DeepClone(),
+                    ["checked_out_date"] = (string?)body["checked_out_date"] ?? DateTime.UtcNow.ToString("o")
+                };
+                store.Activities[id] = activity;
+                return Results.Json(activity);
+            }
+
+            if (!store.Activities.TryGetValue((long)body["id"]!, out var existing))
+                return Results.NotFound();
+            foreach (var key in new[] { "checked_in_date", "checked_in_user_id", "checked_in_forced", "checked_in_action" })
+                if (body.ContainsKey(key))
+                    existing[key] = body[key]?.DeepClone();
+            return Results.Json(existing);
+        });
+
+        app.MapPost("integration/ably", (JsonObject body, HttpContext context) =>
+        {
+            if ((string?)body["action"]?["value"] != "token")
+                return Results.BadRequest("Unknown action");
+            var device = (Device)context.Items["device"]!;
+            var issued = DateTimeOffset.UtcNow;
+            var capability = new JsonObject { [$"user:{device.UserId}"] = new JsonArray("subscribe", "presence") };
+            return Results.Json(new JsonObject
+            {
+                ["data"] = new JsonObject
+                {
+                    ["clientId"] = device.UserId,
+                    ["capability"] = capability.ToJsonString(),
+                    ["keyName"] = "metatron.desktop",
+                    ["token"] = store.IssueToken(device.UserId),
+                    ["expires"] = issued.AddHours(1).ToUnixTimeMilliseconds(),
+                    ["issued"] = issued.ToUnixTimeMilliseconds()
+                }
+            });
+        });
+
+        app.MapGet("files/{versionId}", (string versionId) =>
+            store.Files.TryGetValue(versionId, out var bytes)
+                ? Results.File(bytes, "application/octet-stream")
+                : Results.NotFound());
+
+        app.MapPost("files", async (HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            var versionId = ((string?)form["key"])?.Split('/').Last();
+            var file = form.Files["file"];
+            if (versionId == null || file == null || !store.Versions.ContainsKey(versionId))
+                return Results.BadRequest("Expected the form's key and a file");
+            using var bytes = new MemoryStream();
+            await file.CopyToAsync(bytes);
+            store.Files[versionId] = bytes.ToArray();
+            return Results.NoContent();
+        }).DisableAntiforgery();
+
+        return app;
+    }
+}
