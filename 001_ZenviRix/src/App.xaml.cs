@@ -56,7 +56,7 @@ namespace ZenviRix
             {
                 await InstallWebView2();
             }
-            _logger.Debug($"Initializing {Resources.Application_Name} Version {Utility.GetProductVersion()}");
+            _logger.Debug($"Initializing {ZenviRix.Properties.Resources.Application_Name} Version {Utility.GetProductVersion()}");
             _logger.Debug("Assembly Location: {location}", Assembly.GetExecutingAssembly().Location);
             _ipcName = $"{BASE_IPC_NAME} - {Environment.UserName.Replace('\\', '-')}";
             _mutex = new Mutex(true, MUTEX_NAME, out _mutexCreated);
@@ -114,7 +114,7 @@ namespace ZenviRix
                         if (!clientStream.IsConnected)
                         {
                             window.Close();
-                            MessageBox.Show(Resources.Time_out_downloading_document__restart_ZENMEREX_Desktop_and_try_again_, Resources.Error);
+                            MessageBox.Show(ZenviRix.Properties.Resources.Time_out_downloading_document__restart_ZENMEREX_Desktop_and_try_again_, ZenviRix.Properties.Resources.Error);
                             Current.Shutdown();
                         }
 
@@ -129,13 +129,13 @@ namespace ZenviRix
                             var downloadPath = Encoding.UTF8.GetString(buffRead).TrimEnd('\0');
                             if (!string.IsNullOrEmpty(downloadPath) && File.Exists(downloadPath))
                             {
-                                window.Status = Resources.Opening_document___;
+                                window.Status = ZenviRix.Properties.Resources.Opening_document___;
                                 _logger.Debug("Opening file... {file_name}", downloadPath);
                                 Utility.OpenWithDefaultProgram(downloadPath);
                             }
                             else
                             {
-                                window.Status = Resources.Error_downloading_document_file;
+                                window.Status = ZenviRix.Properties.Resources.Error_downloading_document_file;
                                 _logger.Warn("No filename received in pipe {args} {fileName}", e.Args, downloadPath);
                             }
                         }
@@ -174,15 +174,15 @@ namespace ZenviRix
                     _statusWindow = new StatusWindow();
                     _notifyIcon = new System.Windows.Forms.NotifyIcon
                     {
-                        Text = Resources.Application_Name,
+                        Text = ZenviRix.Properties.Resources.Application_Name,
                         ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip(),
                         Visible = true,
-                        Icon = Resources.plane
+                        Icon = ZenviRix.Properties.Resources.plane
                     };
-                    _notifyIcon.ContextMenuStrip.Items.Add(Resources.Show_Log, null, OnClickShowLog);
-                    _notifyIcon.ContextMenuStrip.Items.Add(Resources.Settings, null, OnClickSettings);
-                    _notifyIcon.ContextMenuStrip.Items.Add(Resources.Restart, null, OnClickRestart);
-                    _notifyIcon.ContextMenuStrip.Items.Add(Resources.Exit, null, OnClickExit);
+                    _notifyIcon.ContextMenuStrip.Items.Add(ZenviRix.Properties.Resources.Show_Log, null, OnClickShowLog);
+                    _notifyIcon.ContextMenuStrip.Items.Add(ZenviRix.Properties.Resources.Settings, null, OnClickSettings);
+                    _notifyIcon.ContextMenuStrip.Items.Add(ZenviRix.Properties.Resources.Restart, null, OnClickRestart);
+                    _notifyIcon.ContextMenuStrip.Items.Add(ZenviRix.Properties.Resources.Exit, null, OnClickExit);
                     _notifyIcon.MouseClick += NotifyIconOnClick;
                     await AuthenticationManager.CheckDevice(false);
                     Updater.Initialize();
@@ -344,7 +344,7 @@ namespace ZenviRix
             if (e.ExceptionObject is Exception exception)
             {
                 _logger.Error(exception, "Fatal application error");
-                MessageBox.Show(exception.Message, Resources.Error);
+                MessageBox.Show(exception.Message, ZenviRix.Properties.Resources.Error);
             }
             Current.Shutdown();
         }
@@ -476,7 +476,7 @@ namespace ZenviRix
             {
                 _statusWindow?.Activate();
             });
-            var result = MessageBox.Show(Resources.You_are_currently_logged_out__would_you_like_to_login_now_, Resources.Application_Name, MessageBoxButton.YesNo);
+            var result = MessageBox.Show(ZenviRix.Properties.Resources.You_are_currently_logged_out__would_you_like_to_login_now_, ZenviRix.Properties.Resources.Application_Name, MessageBoxButton.YesNo);
             if (result == MessageBoxResult.Yes)
             {
                 AuthenticationManager.CheckDevice(true).ConfigureAwait(false);
@@ -488,7 +488,7 @@ namespace ZenviRix
             var logPath = Path.Combine(AppDataPath, Logging.LogFilename);
             if (!File.Exists(logPath))
             {
-                MessageBox.Show(Resources.Log_file_doesn_t_exist);
+                MessageBox.Show(ZenviRix.Properties.Resources.Log_file_doesn_t_exist);
                 return;
             }
             Utility.OpenWithDefaultProgram(logPath);
@@ -520,7 +520,7 @@ namespace ZenviRix
 
         public static void ShowNotification(string message, TimeSpan timeout)
         {
-            _notifyIcon?.ShowBalloonTip((int)timeout.TotalMilliseconds, Resources.ZENMEREX, message, System.Windows.Forms.ToolTipIcon.Info);
+            _notifyIcon?.ShowBalloonTip((int)timeout.TotalMilliseconds, ZenviRix.Properties.Resources.ZENMEREX, message, System.Windows.Forms.ToolTipIcon.Info);
         }
 
         private static bool IsAdministrator()
@@ -542,28 +542,28 @@ namespace ZenviRix
 
             if (!AuthenticationManager.IsLoggedIn)
             {
-                _notifyIcon.Icon = Resources.plane_red;
-                _notifyIcon.Text = $"{Resources.Application_Name} - {Resources.Offline}";
+                _notifyIcon.Icon = ZenviRix.Properties.Resources.plane_red;
+                _notifyIcon.Text = $"{ZenviRix.Properties.Resources.Application_Name} - {ZenviRix.Properties.Resources.Offline}";
             }
             else if (!AuthenticationManager.IsAblyConnected)
             {
-                _notifyIcon.Icon = Resources.plane_alert;
-                _notifyIcon.Text = $"{Resources.Application_Name} - {Resources.Check_in_via_web_may_be_delayed_}";
+                _notifyIcon.Icon = ZenviRix.Properties.Resources.plane_alert;
+                _notifyIcon.Text = $"{ZenviRix.Properties.Resources.Application_Name} - {ZenviRix.Properties.Resources.Check_in_via_web_may_be_delayed_}";
             }
             else if (Updater.UpdatePending)
             {
-                _notifyIcon.Icon = Resources.plane_update;
-                _notifyIcon.Text = $"{Resources.Application_Name} - {Resources.An_update_is_available}";
+                _notifyIcon.Icon = ZenviRix.Properties.Resources.plane_update;
+                _notifyIcon.Text = $"{ZenviRix.Properties.Resources.Application_Name} - {ZenviRix.Properties.Resources.An_update_is_available}";
             }
             else if (Updater.UpdateError)
             {
-                _notifyIcon.Icon = Resources.plane_alert;
-                _notifyIcon.Text = $"{Resources.Application_Name} - {Resources.Error_downloading_update___}";
+                _notifyIcon.Icon = ZenviRix.Properties.Resources.plane_alert;
+                _notifyIcon.Text = $"{ZenviRix.Properties.Resources.Application_Name} - {ZenviRix.Properties.Resources.Error_downloading_update___}";
             }
             else
             {
-                _notifyIcon.Icon = Resources.plane;
-                _notifyIcon.Text = Resources.Application_Name;
+                _notifyIcon.Icon = ZenviRix.Properties.Resources.plane;
+                _notifyIcon.Text = ZenviRix.Properties.Resources.Application_Name;
             }
         }
 

@@ -12,7 +12,6 @@ using System.Windows;
 using ZenviRix.Database;
 using ZenviRix.Exceptions;
 using ZenviRix.Misc;
-using ZenviRix.Misc.ReturnTypes;
 using ZenviRix.Models;
 using ZenviRix.Properties;
 using ZenviRix.Realtime;
@@ -22,6 +21,7 @@ using DaltaNex.Repository.Api;
 using LiteDB;
 using Microsoft.EntityFrameworkCore;
 using NLog;
+using DocumentState = ZenviRix.Models.DocumentState;
 
 namespace ZenviRix;
 
@@ -78,16 +78,16 @@ public static class DocumentManager
 				switch (Path.GetExtension(document.Path))
 				{
 					case ".docx":
-						document.DocumentType = DocumentType.Word;
+						document.DocumentType = DocumentType.Letter;
 						break;
 					// Both .xlsx and .xlsb map to Excel; any other extension leaves DocumentType
 					// at None, but the record is still saved and SetMetadata is still called.
 					case ".xlsx":
 					case ".xlsb":
-						document.DocumentType = DocumentType.Excel;
+						document.DocumentType = DocumentType.Spreadsheet;
 						break;
 					case ".pptx":
-						document.DocumentType = DocumentType.PowerPoint;
+						document.DocumentType = DocumentType.Presentation;
 						break;
 				}
 
@@ -130,7 +130,7 @@ public static class DocumentManager
 					var activityIds = Documents
 						.Where(e =>
 							e.State == DocumentState.Editting && e.ActivityId != -1 &&
-							e.ActivityType == DocumentActivityType.CheckOut)
+							e.ActivityType == DocumentActivityType.ZENMEREX_Desktop)
 						.Select(e => e.ActivityId)
 						.ToArray();
 
@@ -637,7 +637,7 @@ public static class DocumentManager
 				if (vm.Document?.CheckedOutState != null)
 				{
 					vm.ActivityId = vm.Document.CheckedOutState.ActivityId ?? -1;
-					vm.ActivityType = vm.Document.CheckedOutState.ActivityType ?? DocumentActivityType.CheckOut;
+					vm.ActivityType = vm.Document.CheckedOutState.ActivityType ?? DocumentActivityType.ZENMEREX_Desktop;
 					vm.VersionId = vm.Document.VersionId;
 					vm.DocumentType = vm.Document.DocumentType;
 					if (vm.Path == null)

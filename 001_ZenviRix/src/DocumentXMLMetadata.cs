@@ -25,9 +25,9 @@ namespace ZenviRix
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         private static readonly DocumentType[] _supportedTypes = new DocumentType[] {
-            DocumentType.WORDPROCESSING,
-            DocumentType.SPREADSHEET,
-            DocumentType.PRESENTATION,
+            DocumentType.Letter,
+            DocumentType.Spreadsheet,
+            DocumentType.Presentation,
         };
 
         #endregion Variables
@@ -254,13 +254,13 @@ namespace ZenviRix
         {
             switch (document.DocumentType)
             {
-                case DocumentType.WORDPROCESSING:
+                case DocumentType.Letter:
                     return WordprocessingDocument.Open(stream, true);
 
-                case DocumentType.SPREADSHEET:
+                case DocumentType.Spreadsheet:
                     return SpreadsheetDocument.Open(stream, true);
 
-                case DocumentType.PRESENTATION:
+                case DocumentType.Presentation:
                     return PresentationDocument.Open(stream, true);
 
                 default:

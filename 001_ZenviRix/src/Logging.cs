@@ -146,14 +146,14 @@ namespace ZenviRix
             ConfigurationEnvironment environment;
             if (!Enum.TryParse(ConfigurationManager.AppSettings["Environment"], true, out environment))
             {
-                environment = ConfigurationEnvironment.PRODUCTION;
+                environment = ConfigurationEnvironment.Production;
             }
 
             return environment switch
             {
-                ConfigurationEnvironment.PRODUCTION => "production",
-                ConfigurationEnvironment.PRE_PROD => "preprod",
-                ConfigurationEnvironment.DEV => "dev",
+                ConfigurationEnvironment.Production => "production",
+                ConfigurationEnvironment.Sandbox => "preprod",
+                ConfigurationEnvironment.Development => "dev",
                 _ => "unknown",
             };
         }

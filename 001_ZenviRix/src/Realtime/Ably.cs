@@ -12,6 +12,7 @@ namespace ZenviRix.Realtime;
 using System;
 using System.Collections.Generic;
 using System.Net;
+using AuthenticationManager = ZenviRix.AuthenticationManager;
 using System.Threading.Tasks;
 
 using IO.Ably.Realtime;

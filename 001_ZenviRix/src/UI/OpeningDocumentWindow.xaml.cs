@@ -10,7 +10,7 @@ public partial class OpeningDocumentWindow : INotifyPropertyChanged
     /// <summary>
     /// Starts with the downloading text so a status shows before anything assigns Status.
     /// </summary>
-    private string _status = Resources.Downloading_document___;
+    private string _status = ZenviRix.Properties.Resources.Downloading_document___;
 
     public OpeningDocumentWindow() =>
         InitializeComponent();

@@ -6,6 +6,7 @@ namespace DaltaNex.Model.Util
     /// </summary>
     public enum DocumentType
     {
+        None = 0,
         Letter = 1,
         Email = 2,
         Phone = 3,
