@@ -17,7 +17,7 @@ public static class Program
     /// Paths that no device signs: sign-in and registration come before a device exists, and
     /// files are fetched and posted by plain URL, as from a file store.
     /// </summary>
-    private static readonly string[] UnsignedPaths = ["/login", "/device/register", "/files"];
+    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files"];
 
     public static void Main(string[] args) => Build(args).Run();
 
@@ -68,6 +68,21 @@ public static class Program
             var userId = (string)user["id"]!;
             return Results.Json(new JsonObject { ["id"] = userId, ["Token"] = store.IssueToken(userId) });
         });
+
+        // The plain stand-in of the Xero sign-in: a seed user's email and password give a token
+        // that device registration takes with auth_type "xero".
+        app.MapGet("auth/xero", () => Results.Content(XeroSignInPage(string.Empty), "text/html"));
+
+        app.MapPost("auth/xero", async (HttpRequest request) =>
+        {
+            var form = await request.ReadFormAsync();
+            var user = store.UserByEmail(form["email"]);
+            if (user == null || (string?)user["password"] != form["password"])
+                return Results.Content(XeroSignInPage("Wrong email or password."), "text/html");
+            return Results.Redirect($"/auth/xero/callback?token={store.IssueToken((string)user["id"]!)}");
+        }).DisableAntiforgery();
+
+        app.MapGet("auth/xero/callback", () => Results.Content("<html><body>Signed in.</body></html>", "text/html"));
 
         app.MapPost("device/register", (JsonObject body) =>
         {
@@ -254,4 +269,10 @@ public static class Program
 
         return app;
     }
+
+    private static string XeroSignInPage(string message) => $"""
+        <html><body><h1>Sign in with Xero</h1><p>{message}</p>
+        <form method="post"><input name="email" placeholder="Email"><input name="password" type="password" placeholder="Password">
+        <button type="submit">Sign in</button></form></body></html>
+        """;
 }

@@ -1,0 +1,7 @@
+namespace ZenviRix.Authentication;
+
+public enum AuthenticationType
+{
+    Windows,
+    Xero
+}
