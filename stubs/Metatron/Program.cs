@@ -5,6 +5,7 @@
 // Start it with `dotnet run --project stubs/Metatron`; it listens on http://127.0.0.1:5080 unless
 // --urls says otherwise.
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.FileProviders;
 
 namespace Metatron;
 
@@ -17,7 +18,7 @@ public static class Program
     /// Paths that no device signs: sign-in and registration come before a device exists, and
     /// files are fetched and posted by plain URL, as from a file store.
     /// </summary>
-    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files"];
+    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files", "/logs", "/updates"];
 
     public static void Main(string[] args) => Build(args).Run();
 
@@ -266,6 +267,18 @@ public static class Program
             store.Files[versionId] = bytes.ToArray();
             return Results.NoContent();
         }).DisableAntiforgery();
+
+        // The log intake: each event the desktop's log target posts is printed.
+        app.MapPost("logs", async (HttpRequest request) =>
+        {
+            Console.WriteLine($"log: {await new StreamReader(request.Body).ReadToEndAsync()}");
+            return Results.Accepted();
+        });
+
+        // The updates: manifest.json names the newest version and its package beside it.
+        var updates = Path.Combine(builder.Environment.ContentRootPath, "updates");
+        if (Directory.Exists(updates))
+            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(updates), RequestPath = "/updates" });
 
         return app;
     }
