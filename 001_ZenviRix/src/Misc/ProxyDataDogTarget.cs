@@ -22,6 +22,15 @@ public class ProxyDataDogTarget : AsyncTaskTarget
 
     public WebProxy Proxy { get; set; }
 
+    /// <summary>
+    /// Whether the events' own properties are included, as IncludeEventProperties.
+    /// </summary>
+    public bool IncludeAllProperties
+    {
+        get => IncludeEventProperties;
+        set => IncludeEventProperties = value;
+    }
+
     protected override void InitializeTarget()
     {
         base.InitializeTarget();
