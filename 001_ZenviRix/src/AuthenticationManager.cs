@@ -343,6 +343,8 @@ namespace ZenviRix
             {
                 EncryptionService = EncryptionService
             };
+            // A registered device's header carries over to the new client.
+            MetatronClient.UpdateClientHeaders(null, EncryptionService.ApiDeviceId);
             _deviceVerification = new DeviceVerification(MetatronClient);
         }
 

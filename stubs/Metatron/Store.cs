@@ -40,10 +40,20 @@ public class Store
             document.Remove("content");
             document["customer_id"] = (string?)Customer["id"];
             document["created_on"] = DateTime.UtcNow.ToString("o");
+            document["last_saved_on"] = DateTime.UtcNow.ToString("o");
             Documents[(string)document["id"]!] = document;
             var versionId = (string)document["version_id"]!;
             Versions[versionId] = new JsonObject { ["id"] = versionId, ["document_id"] = (string)document["id"]! };
             Files[versionId] = (string?)document["document_type"] == "Letter" ? WordFile(content) : Encoding.UTF8.GetBytes(content);
+        }
+
+        // Check-outs already asked for on the web, so that a zenmerex: link to the document works.
+        foreach (var activity in seed["activities"]!.AsArray().Select(a => a!.AsObject()))
+        {
+            var id = Activities.Count + 1L;
+            activity["id"] = id;
+            activity["checked_out_date"] = DateTime.UtcNow.ToString("o");
+            Activities[id] = activity;
         }
     }
 
