@@ -107,6 +107,8 @@ namespace ZenviRix
                             // A slide keeps at most one tags part here; reusing the existing one
                             // avoids a second relationship for the same slide.
                             UserDefinedTagsPart userDefinedTagsPart = slidePart.UserDefinedTagsParts.FirstOrDefault() ?? slidePart.AddNewPart<UserDefinedTagsPart>();
+                            // A new tags part has no tag list until one is made.
+                            userDefinedTagsPart.TagList ??= new TagList();
                             userDefinedTagsPart.TagList.Append(userDefinedTag);
                             var customerDataTagRelationshipId = slidePart.GetIdOfPart(userDefinedTagsPart);
 
