@@ -143,6 +143,20 @@ public class DesktopTests
     }
 
     [Fact]
+    public void ProxyIsUsedOnlyWhenTurnedOnWithCredentialsOnlyForAUsername()
+    {
+        Assert.Null(new Options { ProxyHost = "proxy.example", ProxyPort = 3128 }.GetProxy());
+
+        var anonymous = new Options { UseProxy = true, ProxyHost = "proxy.example", ProxyPort = 3128, ProxyPassword = "secret" }.GetProxy();
+        Assert.Equal(new Uri("http://proxy.example:3128/"), anonymous.Address);
+        Assert.Null(anonymous.Credentials);
+
+        var signedIn = new Options { UseProxy = true, ProxyHost = "proxy.example", ProxyPort = 3128, ProxyUsername = "user", ProxyPassword = "secret" }.GetProxy();
+        var credential = signedIn.Credentials!.GetCredential(signedIn.Address!, "Basic")!;
+        Assert.Equal(("user", "secret"), (credential.UserName, credential.Password));
+    }
+
+    [Fact]
     public void AddSortedKeepsTheNewestCheckOutFirst()
     {
         var list = new List<CheckedOutDocument>();
