@@ -20,6 +20,7 @@ namespace DaltaNex.Http
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private readonly HttpClient _httpClient;
+        private readonly object _endpointLock = new();
         private string? _baseUrl;
         private string? _token;
         private string? _deviceApiId;
@@ -86,9 +87,13 @@ namespace DaltaNex.Http
         private async Task<string?> SendAsync(HttpMethod method, string path, string query, string? body,
             string? correlationId)
         {
-            if (_baseUrl == null)
+            // The first requests of a new client may come from several threads at once.
+            lock (_endpointLock)
             {
-                UpdateHttpEndpoint();
+                if (_baseUrl == null)
+                {
+                    UpdateHttpEndpoint();
+                }
             }
 
             var url = $"{_baseUrl!.TrimEnd('/')}/{path}{(query.Length > 0 ? "?" + query : string.Empty)}";
