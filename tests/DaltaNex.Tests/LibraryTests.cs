@@ -118,6 +118,39 @@ public class LibraryTests
     }
 
     [Fact]
+    public void CleanConfigRemovesTheUserAndDeviceFilesAndEmptiesTheCache()
+    {
+        var cache = Path.Combine(ConfigUtils.ConfigPath, "cache");
+        Directory.CreateDirectory(cache);
+        File.WriteAllText(Path.Combine(ConfigUtils.ConfigPath, "user.json"), "{}");
+        File.WriteAllText(Path.Combine(ConfigUtils.ConfigPath, "device.json"), "{}");
+        File.WriteAllText(Path.Combine(cache, "cached.txt"), "cached");
+
+        ConfigUtils.CleanConfig();
+
+        Assert.False(File.Exists(Path.Combine(ConfigUtils.ConfigPath, "user.json")));
+        Assert.False(File.Exists(Path.Combine(ConfigUtils.ConfigPath, "device.json")));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(cache));
+    }
+
+    [Fact]
+    public void MergeFieldsNameTheDocumentAndItsAuthor()
+    {
+        var document = new Document { Name = "Letter", ReferenceNumber = "1001", CreatedOn = new DateTime(2026, 3, 4) };
+        Assert.Equal(new[] { "Letter", "1001", "4 Mar 2026" }, document.GetMergeFields().Select(f => f.Value));
+
+        var user = new User { FirstName = "Alex", LastName = "Example", Email = "alex@example.com" };
+        var fields = user.GetMergeFields().ToDictionary(f => f.Key, f => f.Value);
+        Assert.Equal("Alex Example", fields["AuthorName"]);
+        Assert.Equal("alex@example.com", fields["OwnerEmail"]);
+        user.DisplayName = "A. Example";
+        user.EmailAlias = "partner@example.com";
+        fields = user.GetMergeFields().ToDictionary(f => f.Key, f => f.Value);
+        Assert.Equal("A. Example", fields["OwnerName"]);
+        Assert.Equal("partner@example.com", fields["AuthorEmail"]);
+    }
+
+    [Fact]
     public void DatesAreLocalisedForAustraliaAndNewZealandAndOtherwiseUtc()
     {
         var utc = new DateTime(2024, 1, 1, 14, 0, 0, DateTimeKind.Utc);
