@@ -96,7 +96,7 @@ public static class Program
                 var (device, pky) = store.Register((string)body["public_key"]!, userId, (string?)body["client_uid"] ?? string.Empty);
                 return Results.Json(new JsonObject { ["device_id"] = device.Id, ["pky"] = pky });
             }
-            catch (Exception e) when (e is FormatException or InvalidCastException or NullReferenceException or System.Security.Cryptography.CryptographicException)
+            catch (Exception e)
             {
                 return Results.BadRequest(e.Message);
             }

@@ -170,8 +170,9 @@ public class Store
             var expected = HMACSHA256.HashData(device.Secret, data);
             return CryptographicOperations.FixedTimeEquals(expected, Convert.FromHexString((string)challenge["hmac"]!)) ? device : null;
         }
-        catch (Exception e) when (e is FormatException or System.Text.Json.JsonException or InvalidOperationException or NullReferenceException)
+        catch (Exception)
         {
+            // A header that isn't a signature signs nothing.
             return null;
         }
     }
