@@ -84,6 +84,7 @@ public static class Updater
 
             var manifest = JsonNode.Parse(await response.Content.ReadAsStringAsync());
             var version = Version.Parse((string)manifest["version"]);
+            UpdateError = false;
             if (version <= Assembly.GetExecutingAssembly().GetName().Version)
             {
                 return;
@@ -102,7 +103,6 @@ public static class Updater
             }
 
             UpdatePending = true;
-            UpdateError = false;
             Raise(() => ApplyFinished?.Invoke());
             Raise(() => UpdateAvailable?.Invoke(version));
         }

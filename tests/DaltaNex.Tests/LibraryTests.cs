@@ -83,13 +83,11 @@ public class LibraryTests
     public void KeyValuePairsAreWrittenAsObjectsAndReadBack()
     {
         var converter = new KeyValuePairJsonConverter();
-        var writer = new StringWriter();
-        converter.WriteJson(new JsonTextWriter(writer), new List<KeyValuePair<string, string>> { new("1", "one"), new("b", "two") }, JsonSerializer.CreateDefault());
+        var pairs = new List<KeyValuePair<string, string>> { new("1", "one"), new("b", "two") };
+        var json = JsonConvert.SerializeObject(pairs, converter);
 
-        Assert.Equal("[{\"1\":\"one\"},{\"b\":\"two\"}]", writer.ToString());
-        var read = JsonConvert.DeserializeObject<List<KeyValuePair<string, object>>>(writer.ToString(), converter)!;
-        Assert.Equal(new[] { "1", "b" }, read.Select(p => p.Key));
-        Assert.Equal(new object[] { "one", "two" }, read.Select(p => p.Value));
+        Assert.Equal("[{\"1\":\"one\"},{\"b\":\"two\"}]", json);
+        Assert.Equal(pairs, JsonConvert.DeserializeObject<List<KeyValuePair<string, string>>>(json, converter));
     }
 
     [Fact]

@@ -14,8 +14,7 @@ namespace DaltaNex.Util.Json {
     /// </summary>
     public partial class KeyValuePairJsonConverter : JsonConverter {
         /// <summary>
-        /// Each pair becomes its own one-property object, as in [{"k1":"v1"},{"k2":"v2"}]; anything
-        /// other than a string-to-string list writes an empty array.
+        /// Each pair becomes its own one-property object, as in [{"k1":"v1"},{"k2":"v2"}].
         /// </summary>
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
             var l = value as List<KeyValuePair<string, string>>;
@@ -35,18 +34,14 @@ namespace DaltaNex.Util.Json {
         /// Reads the array that WriteJson writes back into a list, one pair per property.
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) {
-            var list = new List<KeyValuePair<string, object>>();
+            var list = new List<KeyValuePair<string, string>>();
             foreach (var item in JArray.Load(reader).Children<JObject>())
                 foreach (var property in item.Properties())
-                    list.Add(new KeyValuePair<string, object>(property.Name, property.Value.ToObject<object>()));
+                    list.Add(new KeyValuePair<string, string>(property.Name, property.Value.ToObject<string>()));
             return list;
         }
 
-        /// <summary>
-        /// Only the string-to-object list type is claimed here, while WriteJson reads a
-        /// string-to-string list.
-        /// </summary>
         public override bool CanConvert(Type objectType) =>
-            objectType == typeof(List<KeyValuePair<string, object>>);
+            objectType == typeof(List<KeyValuePair<string, string>>);
     }
 }
