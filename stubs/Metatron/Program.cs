@@ -4,8 +4,11 @@
 // plain stand-in for the sign-in services (it issues the tokens that device registration takes).
 // Start it with `dotnet run --project stubs/Metatron`; it listens on http://127.0.0.1:5080 unless
 // --urls says otherwise.
+using System.Text;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Net.Http.Headers;
 
 namespace Metatron;
 
@@ -15,10 +18,11 @@ public static class Program
     private const string SignatureHeader = "x-zenmerex-signature";
 
     /// <summary>
-    /// Paths that no device signs: sign-in and registration come before a device exists, and
-    /// files are fetched and posted by plain URL, as from a file store.
+    /// Paths that no device signs: sign-in and registration come before a device exists, files
+    /// are fetched and posted by plain URL, as from a file store, and the web application's
+    /// requests come from no device.
     /// </summary>
-    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files", "/logs", "/updates"];
+    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files", "/logs", "/updates", "/web/"];
 
     public static void Main(string[] args) => Build(args).Run();
 
@@ -229,6 +233,17 @@ public static class Program
             return Results.Json(existing);
         });
 
+        // The web application's side of a check-in: it asks for one by putting a check-in date on
+        // the open check-out activity, which the desktop finds through its activity poll.
+        app.MapPost("web/activity/{id}/check-in", (long id) =>
+        {
+            if (!store.Activities.TryGetValue(id, out var activity))
+                return Results.NotFound();
+            activity["checked_in_date"] = DateTime.UtcNow.ToString("o");
+            activity["checked_in_user_id"] = activity["user_id"]?.DeepClone();
+            return Results.Json(activity);
+        });
+
         app.MapPost("integration/ably", (JsonObject body, HttpContext context) =>
         {
             if ((string?)body["action"]?["value"] != "token")
@@ -255,18 +270,30 @@ public static class Program
                 ? Results.File(bytes, "application/octet-stream")
                 : Results.NotFound());
 
+        // The file store's form post: the fields, then the bytes in the part named "file", which
+        // the desktop sends with no file name (so it is read as a section, not as a form file).
         app.MapPost("files", async (HttpRequest request) =>
         {
-            var form = await request.ReadFormAsync();
-            var versionId = ((string?)form["key"])?.Split('/').Last();
-            var file = form.Files["file"];
+            var boundary = HeaderUtilities.RemoveQuotes(MediaTypeHeaderValue.Parse(request.ContentType).Boundary).Value;
+            var reader = new MultipartReader(boundary!, request.Body);
+            string? versionId = null;
+            byte[]? file = null;
+            while (await reader.ReadNextSectionAsync() is { } section)
+            {
+                var name = section.GetContentDispositionHeader()?.Name.Value;
+                using var bytes = new MemoryStream();
+                await section.Body.CopyToAsync(bytes);
+                if (name == "key")
+                    versionId = Encoding.UTF8.GetString(bytes.ToArray()).Split('/').Last();
+                else if (name == "file")
+                    file = bytes.ToArray();
+            }
+
             if (versionId == null || file == null || !store.Versions.ContainsKey(versionId))
                 return Results.BadRequest("Expected the form's key and a file");
-            using var bytes = new MemoryStream();
-            await file.CopyToAsync(bytes);
-            store.Files[versionId] = bytes.ToArray();
+            store.Files[versionId] = file;
             return Results.NoContent();
-        }).DisableAntiforgery();
+        });
 
         // The log intake: each event the desktop's log target posts is printed.
         app.MapPost("logs", async (HttpRequest request) =>

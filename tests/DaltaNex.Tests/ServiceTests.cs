@@ -151,10 +151,12 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         var content = new MultipartFormDataContent();
         foreach (var (key, value) in form.Fields)
             content.Add(new StringContent(value), key);
-        content.Add(new ByteArrayContent("New minutes"u8.ToArray()), "file", "notes.txt");
+        // As DocumentManager.UploadFileS3 adds it: a part named "file" with no file name.
+        byte[] bytes = [0x50, 0x4B, 0x03, 0x04, 0xFF, 0xC3, 0x28, 0x00, 0x80];
+        content.Add(new StreamContent(new MemoryStream(bytes)), "file");
         Assert.Equal(System.Net.HttpStatusCode.NoContent, (await http.PostAsync(form.URL, content)).StatusCode);
 
-        Assert.Equal("New minutes", await http.GetStringAsync(url));
+        Assert.Equal(bytes, await http.GetByteArrayAsync(url));
     }
 
     [Fact]
