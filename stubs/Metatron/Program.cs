@@ -22,7 +22,9 @@ public static class Program
     /// are fetched and posted by plain URL, as from a file store, and the web application's
     /// requests come from no device.
     /// </summary>
-    private static readonly string[] UnsignedPaths = ["/login", "/auth/xero", "/device/register", "/files", "/logs", "/updates", "/web/"];
+    private static readonly string[] UnsignedPaths = ["/login", "/auth/", "/device/register", "/files", "/logs", "/updates", "/web/"];
+
+    private static readonly Dictionary<string, string> SignInProviders = new() { ["xero"] = "Xero", ["msft"] = "Microsoft" };
 
     public static void Main(string[] args) => Build(args).Run();
 
@@ -74,20 +76,21 @@ public static class Program
             return Results.Json(new JsonObject { ["id"] = userId, ["Token"] = store.IssueToken(userId) });
         });
 
-        // The plain stand-in of the Xero sign-in: a seed user's email and password give a token
-        // that device registration takes with auth_type "xero".
-        app.MapGet("auth/xero", () => Results.Content(XeroSignInPage(string.Empty), "text/html"));
+        // The plain stand-in of the Xero and Microsoft sign-ins: a seed user's email and password
+        // give a token that device registration takes with the provider's auth_type.
+        app.MapGet("auth/{provider}", (string provider) =>
+            SignInPage(provider, string.Empty) is { } page ? Results.Content(page, "text/html") : Results.NotFound());
 
-        app.MapPost("auth/xero", async (HttpRequest request) =>
+        app.MapPost("auth/{provider}", async (string provider, HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
             var user = store.UserByEmail(form["email"]);
             if (user == null || (string?)user["password"] != form["password"])
-                return Results.Content(XeroSignInPage("Wrong email or password."), "text/html");
-            return Results.Redirect($"/auth/xero/callback?token={store.IssueToken((string)user["id"]!)}");
+                return SignInPage(provider, "Wrong email or password.") is { } page ? Results.Content(page, "text/html") : Results.NotFound();
+            return Results.Redirect($"/auth/{provider}/callback?token={store.IssueToken((string)user["id"]!)}");
         }).DisableAntiforgery();
 
-        app.MapGet("auth/xero/callback", () => Results.Content("<html><body>Signed in.</body></html>", "text/html"));
+        app.MapGet("auth/{provider}/callback", () => Results.Content("<html><body>Signed in.</body></html>", "text/html"));
 
         app.MapPost("device/register", (JsonObject body) =>
         {
@@ -310,9 +313,16 @@ public static class Program
         return app;
     }
 
-    private static string XeroSignInPage(string message) => $"""
-        <html><body><h1>Sign in with Xero</h1><p>{message}</p>
-        <form method="post"><input name="email" placeholder="Email"><input name="password" type="password" placeholder="Password">
-        <button type="submit">Sign in</button></form></body></html>
-        """;
+    /// <summary>
+    /// The sign-in page that stands in for the Xero ("xero") or Microsoft ("msft") sign-in; none
+    /// for another provider.
+    /// </summary>
+    private static string? SignInPage(string provider, string message) =>
+        SignInProviders.TryGetValue(provider, out var name)
+            ? $"""
+              <html><body><h1>Sign in with {name}</h1><p>{message}</p>
+              <form method="post"><input name="email" placeholder="Email"><input name="password" type="password" placeholder="Password">
+              <button type="submit">Sign in</button></form></body></html>
+              """
+            : null;
 }

@@ -28,6 +28,13 @@ public class WindowsAuthentication : IAuthentication
     {
         try
         {
+            // With no app registration, the Microsoft sign-in can't be had: the document-service
+            // stand-in's Microsoft sign-in page stands in for it.
+            if (string.IsNullOrEmpty(ConfigurationManager.AppSettings["MsalClientId"]))
+            {
+                return await new XeroAuthentication(_proxy, "msft", ZenviRix.Properties.Resources.Login_With_Windows).Authenticate();
+            }
+
             var scopes = ConfigurationManager.AppSettings["MsalScopes"].Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var application = PublicClientApplicationBuilder.Create(ConfigurationManager.AppSettings["MsalClientId"])
                 .WithAuthority(AzureCloudInstance.AzurePublic, ConfigurationManager.AppSettings["MsalTenant"])

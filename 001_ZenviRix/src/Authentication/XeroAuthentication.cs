@@ -13,16 +13,21 @@ namespace ZenviRix.Authentication;
 
 /// <summary>
 /// Signs the user in with Xero on the service's sign-in page, in a window of its own; the
-/// service's callback carries the token.
+/// service's callback carries the token. Another provider's page of the service (its path is the
+/// result's type) opens in the same window under the given title.
 /// </summary>
 public class XeroAuthentication : IAuthentication
 {
     private static readonly TimeSpan _timeout = TimeSpan.FromMinutes(5);
     private readonly WebProxy _proxy;
+    private readonly string _provider;
+    private readonly string _title;
 
-    public XeroAuthentication(WebProxy proxy)
+    public XeroAuthentication(WebProxy proxy, string provider = "xero", string title = null)
     {
         _proxy = proxy;
+        _provider = provider;
+        _title = title ?? ZenviRix.Properties.Resources.Xero_Login;
     }
 
     public Task<AuthenticationResult> Authenticate()
@@ -33,12 +38,12 @@ public class XeroAuthentication : IAuthentication
     private async Task<AuthenticationResult> SignIn()
     {
         var apiUrl = ConfigUtils.LoadUserConfig().EnvironmentProperties["APIUrl"];
-        var callbackUrl = $"{apiUrl}auth/xero/callback";
+        var callbackUrl = $"{apiUrl}auth/{_provider}/callback";
         var result = new TaskCompletionSource<AuthenticationResult>();
         var webView = new WebView2();
         var window = new Window
         {
-            Title = ZenviRix.Properties.Resources.Xero_Login,
+            Title = _title,
             Width = 600,
             Height = 750,
             WindowStartupLocation = WindowStartupLocation.CenterScreen,
@@ -67,7 +72,7 @@ public class XeroAuthentication : IAuthentication
             {
                 Status = AuthenticationResult.Result.Success,
                 Token = HttpUtility.ParseQueryString(new Uri(e.Uri).Query)["token"],
-                Type = "xero"
+                Type = _provider
             });
             window.Close();
         };
@@ -77,7 +82,7 @@ public class XeroAuthentication : IAuthentication
         var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(App.AppDataPath, "WebView2"),
             new CoreWebView2EnvironmentOptions(_proxy == null ? null : $"--proxy-server={_proxy.Address}"));
         await webView.EnsureCoreWebView2Async(environment);
-        webView.Source = new Uri($"{apiUrl}auth/xero");
+        webView.Source = new Uri($"{apiUrl}auth/{_provider}");
         return await result.Task;
     }
 }
