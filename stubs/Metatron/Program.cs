@@ -24,8 +24,6 @@ public static class Program
     /// </summary>
     private static readonly string[] UnsignedPaths = ["/login", "/auth/", "/device/register", "/files", "/logs", "/updates", "/web/"];
 
-    private static readonly Dictionary<string, string> SignInProviders = new() { ["xero"] = "Xero", ["msft"] = "Microsoft" };
-
     public static void Main(string[] args) => Build(args).Run();
 
     public static WebApplication Build(string[] args)
@@ -78,15 +76,15 @@ public static class Program
 
         // The plain stand-in of the Xero and Microsoft sign-ins: a seed user's email and password
         // give a token that device registration takes with the provider's auth_type.
-        app.MapGet("auth/{provider}", (string provider) =>
-            SignInPage(provider, string.Empty) is { } page ? Results.Content(page, "text/html") : Results.NotFound());
+        const string SignInPath = "auth/{provider:regex(^(xero|msft)$)}";
+        app.MapGet(SignInPath, (string provider) => Results.Content(SignInPage(provider, string.Empty), "text/html"));
 
-        app.MapPost("auth/{provider}", async (string provider, HttpRequest request) =>
+        app.MapPost(SignInPath, async (string provider, HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
             var user = store.UserByEmail(form["email"]);
             if (user == null || (string?)user["password"] != form["password"])
-                return SignInPage(provider, "Wrong email or password.") is { } page ? Results.Content(page, "text/html") : Results.NotFound();
+                return Results.Content(SignInPage(provider, "Wrong email or password."), "text/html");
             return Results.Redirect($"/auth/{provider}/callback?token={store.IssueToken((string)user["id"]!)}");
         }).DisableAntiforgery();
 
@@ -314,15 +312,11 @@ public static class Program
     }
 
     /// <summary>
-    /// The sign-in page that stands in for the Xero ("xero") or Microsoft ("msft") sign-in; none
-    /// for another provider.
+    /// The sign-in page that stands in for the Xero ("xero") or Microsoft ("msft") sign-in.
     /// </summary>
-    private static string? SignInPage(string provider, string message) =>
-        SignInProviders.TryGetValue(provider, out var name)
-            ? $"""
-              <html><body><h1>Sign in with {name}</h1><p>{message}</p>
-              <form method="post"><input name="email" placeholder="Email"><input name="password" type="password" placeholder="Password">
-              <button type="submit">Sign in</button></form></body></html>
-              """
-            : null;
+    private static string SignInPage(string provider, string message) => $"""
+        <html><body><h1>Sign in with {(provider == "msft" ? "Microsoft" : "Xero")}</h1><p>{message}</p>
+        <form method="post"><input name="email" placeholder="Email"><input name="password" type="password" placeholder="Password">
+        <button type="submit">Sign in</button></form></body></html>
+        """;
 }
