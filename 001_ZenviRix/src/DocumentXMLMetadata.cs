@@ -163,8 +163,9 @@ namespace ZenviRix
                         {
                             if (tagPart.TagList.Any(e => e is Tag tag && tag.Name != null && tag.Name.Value.Equals(PRESENTATION_TAG_NAME)))
                             {
-                                // Only the reference from the slide is removed; the tags part
-                                // itself stays in the package.
+                                // The version tag and the slide's reference are removed; the tags part
+                                // itself stays in the package and may be reused for the next tag.
+                                tagPart.TagList.Elements<Tag>().Where(tag => tag.Name?.Value == PRESENTATION_TAG_NAME).ToList().ForEach(tag => tag.Remove());
                                 slidePart.Slide.CommonSlideData.CustomerDataList.RemoveChild(customerDataTags);
                             }
                         }

@@ -34,13 +34,14 @@ public class DesktopTests
             var document = new CheckedOutDocument { DocumentId = "document-1", VersionId = "version-1", DocumentType = type, Path = path };
 
             DocumentXMLMetadata.SetMetadata(document);
+            document.VersionId = "version-2";
             DocumentXMLMetadata.SetMetadata(document);
 
             using (var package = Open(type, new MemoryStream(File.ReadAllBytes(path))))
             {
-                Assert.Equal(new[] { "document-1", "version-1" }, Assert.Single(Metadata(package)));
+                Assert.Equal(new[] { "document-1", "version-2" }, Assert.Single(Metadata(package)));
                 if (type == DocumentType.Presentation)
-                    Assert.Equal("version-1", Assert.Single(SlideTags(package).Distinct()));
+                    Assert.Equal("version-2", Assert.Single(SlideTags(package)));
             }
 
             var copy = new MemoryStream();
