@@ -245,11 +245,11 @@ namespace ZenviRix
             window.Show();
             try
             {
-                var httpClient = proxy == null ? new HttpClient() : new HttpClient(new HttpClientHandler()
+                using var httpClient = proxy == null ? new HttpClient() : new HttpClient(new HttpClientHandler()
                 {
                     Proxy = proxy
                 });
-                var httpStream = await httpClient.GetStreamAsync(installLink);
+                await using var httpStream = await httpClient.GetStreamAsync(installLink);
                 var installPath = Path.Combine(Path.GetTempPath(), "FDAWebView2Install.exe");
                 await using (var stream = File.Open(installPath, FileMode.Create, FileAccess.ReadWrite))
                 {
@@ -261,7 +261,7 @@ namespace ZenviRix
                 {
                     Arguments = "/silent /install"
                 };
-                var installProcess = new Process
+                using var installProcess = new Process
                 {
                     StartInfo = startInfo,
                     EnableRaisingEvents = true
@@ -363,6 +363,9 @@ namespace ZenviRix
             catch (IOException exc)
             {
                 _logger.Error(exc, "Error retrieving pipe data");
+                pipeServer.Close();
+                _server = CreateNamedPipeServerStream();
+                _server.BeginWaitForConnection(IPCHandler, _server);
                 return;
             }
             // expected args format:
@@ -374,6 +377,9 @@ namespace ZenviRix
             if (args == null)
             {
                 _logger.Warn("Args expected but not received");
+                pipeServer.Close();
+                _server = CreateNamedPipeServerStream();
+                _server.BeginWaitForConnection(IPCHandler, _server);
                 return;
             }
             _logger.Debug("Received arguments from named pipe: " + string.Join(' ', args));
