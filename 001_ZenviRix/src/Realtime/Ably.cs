@@ -27,6 +27,7 @@ using DaltaNex.Model;
 public class Ably
 {
     private static readonly object _ablyLock = new object();
+    private static readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
     private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
     private static AblyRealtime _client;
@@ -52,9 +53,10 @@ public class Ably
 
     private static async Task Connect(bool recreate = false)
     {
-        // TryEnter rather than lock: a Connect already in progress makes this call return at once
-        // instead of queueing a second client rebuild.
-        var enteredLock = Monitor.TryEnter(_ablyLock);
+        // A zero wait rather than lock: a Connect already in progress makes this call return at
+        // once instead of queueing a second client rebuild. A semaphore, unlike a monitor, may be
+        // released from the thread the await below resumes on.
+        var enteredLock = _connectLock.Wait(0);
         if (!enteredLock)
         {
             return;
@@ -82,8 +84,6 @@ public class Ably
                 _client.Connection.ConnectionStateChanged += ConnectionStateChanged;
             }
 
-            // After an await the method may resume on another thread, and Monitor.Exit from that
-            // thread throws SynchronizationLockException, which the finally swallows.
             await AuthenticationManager.WaitForConnection();
             
             _client.Connect();
@@ -94,16 +94,9 @@ public class Ably
         }
         finally
         {
-            // Lock release is skipped when TryEnter failed, because exiting a monitor this thread
-            // does not hold throws.
+            // Lock release is skipped when the wait failed, because only the holder releases.
             if (enteredLock)
-                try
-                {
-                    Monitor.Exit(_ablyLock);
-                }
-                catch (SynchronizationLockException)
-                {
-                }
+                _connectLock.Release();
         }
     }
 
@@ -177,16 +170,24 @@ public class Ably
 
         _logger.Info("Message received from ably {json}", json.ToString());
 
-        var activity = json.ToObject<DocumentActivity>();
-        if (activity == null)
+        try
         {
-            _logger.Warn("Failed to deserialize document activity {json}", json.ToString());
-            return;
-        }
+            var activity = json.ToObject<DocumentActivity>();
+            if (activity == null)
+            {
+                _logger.Warn("Failed to deserialize document activity {json}", json.ToString());
+                return;
+            }
 
-        using (ScopeContext.PushProperty("ably_message_id", message.Id))
+            using (ScopeContext.PushProperty("ably_message_id", message.Id))
+            {
+                await DocumentManager.NotifyCheckin(activity);
+            }
+        }
+        catch (Exception e)
         {
-            await DocumentManager.NotifyCheckin(activity);
+            // An async void handler must not let an exception escape, or the process ends.
+            _logger.Error(e, "Error handling Ably message {json}", json.ToString());
         }
     }
     
