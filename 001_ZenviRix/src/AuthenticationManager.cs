@@ -330,6 +330,7 @@ namespace ZenviRix
                 return httpClient;
             }
             
+            httpClient.Dispose();
             httpClient = new HttpClient(new HttpClientHandler()
             {
                 Proxy = proxy
@@ -368,22 +369,26 @@ namespace ZenviRix
                 return true;
             }
 
-            // Completes on the next change to logged-in. If a login happens between the IsLoggedIn
-            // check and the subscription, this waits for the following one.
+            // Completes on the next change to logged-in. A login between the IsLoggedIn check and
+            // the subscription is caught by the second check after subscribing.
             var tsc = new TaskCompletionSource<bool>();
             Task fu(bool loggedin, bool firstconnection)
             {
                 if (loggedin)
                 {
-                    // SetResult would throw if called twice. The handler is removed in finally,
-                    // but only after the awaited task has resumed.
-                    tsc.SetResult(true);
+                    // The handler is removed in finally, but only after the awaited task has
+                    // resumed, so a later login may call this again.
+                    tsc.TrySetResult(true);
                 }
 
                 return Task.CompletedTask;
             }
 
             LoginStatusChanged += fu;
+            if (IsLoggedIn)
+            {
+                tsc.TrySetResult(true);
+            }
 
             try
             {

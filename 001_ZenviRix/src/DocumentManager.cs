@@ -175,7 +175,8 @@ public static class DocumentManager
 					var checkinTasks = new List<Task<(long ActivityId, bool success)>>();
 
 					// Consumer
-					var pendingDocuments = _pendingCheckin.ToArray();
+					long[] pendingDocuments;
+					lock (_pendingCheckin) pendingDocuments = _pendingCheckin.ToArray();
 					foreach (var activityId in pendingDocuments)
 						try
 						{
@@ -187,7 +188,7 @@ public static class DocumentManager
 								_logger.Debug("Pending check-in document no longer in documents list");
 								// The document was already checked in or removed locally, so the
 								// pending entry is dropped and not retried forever.
-								_pendingCheckin.Remove(activityId);
+								lock (_pendingCheckin) _pendingCheckin.Remove(activityId);
 								continue;
 							}
 
@@ -238,7 +239,7 @@ public static class DocumentManager
 					var results = await Task.WhenAll(checkinTasks);
 					foreach (var (activityId, success) in results)
 						if (success)
-							_pendingCheckin.Remove(activityId);
+							lock (_pendingCheckin) _pendingCheckin.Remove(activityId);
 
 					_logger.Debug("Checking for modified documents");
 					foreach (var document in Documents.Where(d => d.State == DocumentState.Editting).ToList())
@@ -247,7 +248,9 @@ public static class DocumentManager
 						_logger.Debug("Checking document");
 						// A document waiting for check-in is not also uploaded here, so the two
 						// paths never upload the same file twice.
-						if (_pendingCheckin.Contains(document.ActivityId))
+						bool pendingCheckin;
+						lock (_pendingCheckin) pendingCheckin = _pendingCheckin.Contains(document.ActivityId);
+						if (pendingCheckin)
 						{
 							_logger.Debug("Skipping document pending check-in");
 							continue;
@@ -615,7 +618,7 @@ public static class DocumentManager
 				return;
 			}
 
-			var db = new LiteDatabase($"Filename={databasePath};Mode=Exclusive");
+			using var db = new LiteDatabase($"Filename={databasePath};Mode=Exclusive");
 
 			try
 			{
@@ -852,7 +855,7 @@ public static class DocumentManager
 	{
 		// The stream is rewound because the memory copy was just written to its end.
 		stream.Position = 0;
-		var client = AuthenticationManager.CreateHttpClient(Options.CurrentOptions);
+		using var client = AuthenticationManager.CreateHttpClient(Options.CurrentOptions);
 
 		var multipartFormDataContent = new MultipartFormDataContent();
 		foreach (var (key, value) in uploadFormResponse.Fields)
@@ -950,9 +953,9 @@ public static class DocumentManager
 		catch (Exception e)
 		{
 			_logger.Error(e, "Error downloading document");
-			// After an exception the state is set to Downloading, and the exception is rethrown to
-			// the caller.
-			checkedOutDocument.State = DocumentState.Downloading;
+			// After an exception the state goes back to PendingDownload, so the next pending pass
+			// retries it, and the exception is rethrown to the caller.
+			checkedOutDocument.State = DocumentState.PendingDownload;
 			Upsert(checkedOutDocument);
 			throw;
 		}
@@ -961,7 +964,7 @@ public static class DocumentManager
 
 	public static async Task<bool> DownloadFile(string url, Stream stream, CheckedOutDocument document)
 	{
-		var client = AuthenticationManager.CreateHttpClient(Options.CurrentOptions);
+		using var client = AuthenticationManager.CreateHttpClient(Options.CurrentOptions);
 
 		try
 		{
@@ -1097,7 +1100,8 @@ public static class DocumentManager
 		var (activityId, success) = await CheckIn(document);
 		if (!success) _logger.Debug("Check-in not successful, adding to pending checkin list");
 
-		if (!success && !_pendingCheckin.Contains(activityId)) _pendingCheckin.Add(activityId);
+		lock (_pendingCheckin)
+			if (!success && !_pendingCheckin.Contains(activityId)) _pendingCheckin.Add(activityId);
 	}
 
 	public static async Task RetryDocument(CheckedOutDocument document, bool showNotifications = true)
@@ -1127,9 +1131,9 @@ public static class DocumentManager
 			    !Utility.CheckFileAccess(document.Path, out var reason))
 			{
 				var message = Resources.Error_accessing_file__ensure_file_is_not_in_use_and_file_permissions_are_correct_and_try_again___;
-				// The default message is for access errors. A LocalFileRemoved reason gets the
-				// generic one, and any other reason gets the in-use one.
-				if (reason != ErrorReason.LocalFileRemoved)
+				// The default message is for access errors and any other reason; a file in use gets
+				// the in-use one.
+				if (reason == ErrorReason.FileInUse)
 					message = Resources.File_currently_in_use__close_the_file_and_try_again;
 				System.Windows.MessageBox.Show(
 					message,
