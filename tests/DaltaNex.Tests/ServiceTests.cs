@@ -61,6 +61,10 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         Assert.Equal(service.Client.EncryptionService!.ApiDeviceId, service.ValidatedDeviceId);
         var validation = await new DeviceApiAuthenticationRepository(service.Client).Validate();
         Assert.Equal("1", validation!.UserId);
+        var registered = new Device { DeviceId = service.ValidatedDeviceId, ServerPublicKey = Convert.ToHexString(service.Client.EncryptionService.Config.ApiPublic) };
+        Assert.Equal("1", (await new DeviceApiAuthenticationRepository(service.Client).Validate(registered))!.UserId);
+        registered.ServerPublicKey = service.Client.EncryptionService.DevicePublicKey;
+        await Assert.ThrowsAsync<AuthorizationException>(() => new DeviceApiAuthenticationRepository(service.Client).Validate(registered));
 
         var forger = service.NewClient();
         forger.EncryptionService!.UpdateConfig(new Device { DeviceId = "forged", ServerPublicKey = service.Client.EncryptionService.Config.PublicKey });

@@ -82,7 +82,7 @@ namespace DaltaNex.Encryption.Utils
         
         public static byte[] CreateKey(byte[] salt, byte[] secret)
         {
-            SHA256 sha256 = SHA256.Create();
+            using SHA256 sha256 = SHA256.Create();
             List<byte> saltAndSecret = new List<byte>();
             saltAndSecret.AddRange(salt);
             saltAndSecret.AddRange(secret);

@@ -111,7 +111,7 @@ namespace DaltaNex.Repository.Api
                 requestBody, null));
 
             // We need to update the endpoint if it has provided a sub shard to work with
-            if (!string.IsNullOrEmpty(device.ShardApi))
+            if (!string.IsNullOrEmpty(device?.ShardApi))
             {
                 // Create configuration
                 var userConfig = ConfigUtils.LoadUserConfig();
@@ -167,7 +167,7 @@ namespace DaltaNex.Repository.Api
             // While we don't need to provide more details, we need to to ensure parity and also that the 
             // device is the same that we think it is.
             if (ApiClient.EncryptionService.ApiDeviceId.Equals(validateDetails.DeviceId)  && 
-                ApiClient.EncryptionService.DevicePublicKey.Equals(validateDetails.ServerPublicKey))
+                Convert.ToHexString(ApiClient.EncryptionService.Config.ApiPublic).Equals(validateDetails.ServerPublicKey, StringComparison.OrdinalIgnoreCase))
             {
                 return await Validate();
             }
