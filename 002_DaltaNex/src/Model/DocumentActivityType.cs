@@ -1,0 +1,11 @@
+namespace DaltaNex.Model
+{
+    /// <summary>
+    /// Marks where a document activity came from.
+    /// </summary>
+    public enum DocumentActivityType
+    {
+        OneDrive,
+        ZENMEREX_Desktop
+    }
+}
