@@ -71,7 +71,7 @@ public static class DocumentManager
 			document.CheckInErrorReason = ErrorReason.None;
 
 			document.Icon = Utility.GetFileIcon(document.DocumentType.GetExtension());
-			Documents.AddSorted(document, new CheckoutOutDateComparer());
+			Documents.AddSorted(document, new CheckedOutDateComparer());
 
 			if (document.DocumentType == DocumentType.None && !string.IsNullOrEmpty(document.Path))
 			{
@@ -1063,7 +1063,7 @@ public static class DocumentManager
 			// First time insert
 			if (Documents.Contains(document) == false)
 				App.UIDispatcher.Invoke(() =>
-					Documents.AddSorted(document, new CheckoutOutDateComparer()));
+					Documents.AddSorted(document, new CheckedOutDateComparer()));
 
 			// A key of 0 means the record has never been saved; the database assigns the key on
 			// Add.

@@ -161,7 +161,7 @@ public class DesktopTests
     public void AddSortedKeepsTheNewestCheckOutFirst()
     {
         var list = new List<CheckedOutDocument>();
-        var comparer = new CheckoutOutDateComparer();
+        var comparer = new CheckedOutDateComparer();
         foreach (var hour in new[] { 9, 11, 10, 8 })
             list.AddSorted(new CheckedOutDocument { CheckedOut = new DateTime(2026, 1, 1, hour, 0, 0) }, comparer);
 

@@ -6,7 +6,7 @@ namespace ZenviRix.Misc;
 /// <summary>
 /// Orders documents newest checkout first; null sorts before any document.
 /// </summary>
-public class CheckoutOutDateComparer : IComparer<CheckedOutDocument>
+public class CheckedOutDateComparer : IComparer<CheckedOutDocument>
 {
     public int Compare(CheckedOutDocument? x, CheckedOutDocument? y)
     {
