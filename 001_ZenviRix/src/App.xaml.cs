@@ -21,7 +21,6 @@ using ZenviRix.Properties;
 using ZenviRix.UI;
 using Microsoft.Win32;
 using NLog;
-using UIApplication = System.Windows.Application;
 
 namespace ZenviRix
 {
@@ -447,20 +446,20 @@ namespace ZenviRix
                     signal.Set();
                     return;
                 }
-                // check for special zenmerex:$account:$id protocol URL
-                int? documentId = null;
-                string account;
+                // check for special zenmerex:$documentId:$count protocol URL
+                int? count = null;
+                string documentId;
                 var match = _documentIdCountRegex.Match(o.URL);
                 if (match.Success)
                 {
-                    account = match.Groups[1].Value;
-                    documentId = int.Parse(match.Groups[2].Value);
+                    documentId = match.Groups[1].Value;
+                    count = int.Parse(match.Groups[2].Value);
                 }
                 else
                 {
-                    account = o.URL.Replace("zenmerex:", "");
+                    documentId = o.URL.Replace("zenmerex:", "");
                 }
-                document = await DocumentManager.CheckOut(account, documentId);
+                document = await DocumentManager.CheckOut(documentId, count);
                 signal.Set();
             });
 
