@@ -228,7 +228,7 @@ namespace ZenviRix
         {
             // The login type selector is a window, so it has to run on the UI dispatcher even when
             // CheckDevice runs on a background thread.
-            var authenticationType = await App.UIDispatcher.InvokeAsync(() =>
+            return await App.UIDispatcher.InvokeAsync(() =>
             {
                 if (!Options.CurrentOptions.XeroLoginEnabled || !Utility.WebView2Available())
                 {
@@ -239,7 +239,6 @@ namespace ZenviRix
                 loginTypeSelect.ShowDialog();
                 return loginTypeSelect.AuthenticationType;
             });
-            return authenticationType;
         }
 
         private static IAuthentication CreateAuthentication(AuthenticationType authenticationType)
@@ -371,34 +370,34 @@ namespace ZenviRix
 
             // Completes on the next change to logged-in. A login between the IsLoggedIn check and
             // the subscription is caught by the second check after subscribing.
-            var tsc = new TaskCompletionSource<bool>();
-            Task fu(bool loggedin, bool firstconnection)
+            var loggedIn = new TaskCompletionSource<bool>();
+            Task OnLoggedIn(bool newLoggedIn, bool firstConnection)
             {
-                if (loggedin)
+                if (newLoggedIn)
                 {
                     // The handler is removed in finally, but only after the awaited task has
                     // resumed, so a later login may call this again.
-                    tsc.TrySetResult(true);
+                    loggedIn.TrySetResult(true);
                 }
 
                 return Task.CompletedTask;
             }
 
-            LoginStatusChanged += fu;
+            LoginStatusChanged += OnLoggedIn;
             if (IsLoggedIn)
             {
-                tsc.TrySetResult(true);
+                loggedIn.TrySetResult(true);
             }
 
             try
             {
-                await tsc.Task;
+                await loggedIn.Task;
 
-                return tsc?.Task is {IsCompleted: true } and { Result: true };
+                return loggedIn.Task is {IsCompleted: true } and { Result: true };
             }
             finally
             {
-                LoginStatusChanged -= fu;
+                LoginStatusChanged -= OnLoggedIn;
             }
         }
     }
