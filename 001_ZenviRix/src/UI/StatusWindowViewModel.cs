@@ -157,7 +157,7 @@ public class StatusWindowViewModel : BaseViewModel
     private void OnApplyFinished()
     {
         Updating = false;
-        Updater.ApplyStatus -= OnUpdaterOnApplyStatus;
+        Updater.ApplyStatus -= OnApplyStatus;
     }
 
     /// <summary>
@@ -170,10 +170,10 @@ public class StatusWindowViewModel : BaseViewModel
         Updating = true;
         UpdateVersion = version;
 
-        Updater.ApplyStatus += OnUpdaterOnApplyStatus;
+        Updater.ApplyStatus += OnApplyStatus;
     }
 
-    private void OnUpdaterOnApplyStatus(int percent)
+    private void OnApplyStatus(int percent)
     {
         UpdatePercentage = percent;
     }

@@ -71,7 +71,7 @@ public partial class DocumentControl : UserControl, INotifyPropertyChanged
 
     #region Methods
 
-    private Task OnLoginStatusChanged(bool loggedIn, bool b)
+    private Task OnLoginStatusChanged(bool loggedIn, bool firstConnection)
     {
         IsLoggedIn = loggedIn;
         return Task.CompletedTask;
@@ -94,17 +94,17 @@ public partial class DocumentControl : UserControl, INotifyPropertyChanged
 
     private static void CheckIn(object obj)
     {
-        if (!(obj is not CheckedOutDocument document)) DocumentManager.CheckIn(document, true).ConfigureAwait(false);
+        if (obj is CheckedOutDocument document) DocumentManager.CheckIn(document, true).ConfigureAwait(false);
     }
 
     private static void Retry(object obj)
     {
-        if (!(obj is not CheckedOutDocument document)) DocumentManager.RetryDocument(document, false).ConfigureAwait(false);
+        if (obj is CheckedOutDocument document) DocumentManager.RetryDocument(document, false).ConfigureAwait(false);
     }
 
     private static void Remove(object obj)
     {
-        if (!(obj is not CheckedOutDocument document)) DocumentManager.RemoveDocument(document, false);
+        if (obj is CheckedOutDocument document) DocumentManager.RemoveDocument(document, false);
     }
 
     #endregion

@@ -93,7 +93,7 @@ public partial class DocumentHeaderControl : UserControl, INotifyPropertyChanged
                 MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             return;
 
-        if (Document != null!) DocumentManager.RemoveDocument(Document, true);
+        if (Document != null) DocumentManager.RemoveDocument(Document, true);
     }
 
     private void Open_OnClick(object sender, RoutedEventArgs e)
