@@ -114,7 +114,7 @@ public static class DocumentManager
 	{
 		// This waits 15 seconds before the first poll, so Ably and the login have time to start
 		// before the server is asked about activities.
-		await Task.Delay((int)TimeSpan.FromSeconds(15).TotalMilliseconds, cancellationToken);
+		await Task.Delay(TimeSpan.FromSeconds(15), cancellationToken);
 
 		while (!cancellationToken.IsCancellationRequested)
 		{
@@ -339,8 +339,8 @@ public static class DocumentManager
 	{
 		var document = await documentApiRepository.GetById(checkedOutDocument.DocumentId, false);
 		var lastWriteTime = File.GetLastWriteTimeUtc(checkedOutDocument.Path);
-		// The server time is moved only forward. File times are cut to whole seconds first, so for
-		// example 10:00:05.700 does not count as newer than a stored 10:00:05.
+		// The server time is moved only forward. File times are cut to whole milliseconds first, so
+		// for example 10:00:05.7004 does not count as newer than a stored 10:00:05.700.
 		if (document?.LastSavedOn != null && lastWriteTime.TruncateMilliseconds() > document.LastSavedOn)
 		{
 			_logger.Debug("Updating document last_saved_on: {last_saved_on}", lastWriteTime);
@@ -1127,7 +1127,7 @@ public static class DocumentManager
 		{
 			// A file that exists and cannot be opened blocks removal only when it is also being
 			// deleted; otherwise the record is dropped and the file is left where it is.
-			if (File.Exists(document.Path) & deleteFile &&
+			if (File.Exists(document.Path) && deleteFile &&
 			    !Utility.CheckFileAccess(document.Path, out var reason))
 			{
 				var message = Resources.Error_accessing_file__ensure_file_is_not_in_use_and_file_permissions_are_correct_and_try_again___;
