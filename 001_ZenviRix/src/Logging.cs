@@ -34,7 +34,7 @@ namespace ZenviRix
 
         }
 
-        #endregion Variables
+        #endregion Properties
 
         #region Public Methods
 

@@ -56,8 +56,7 @@ public class Ably
         // A zero wait rather than lock: a Connect already in progress makes this call return at
         // once instead of queueing a second client rebuild. A semaphore, unlike a monitor, may be
         // released from the thread the await below resumes on.
-        var enteredLock = _connectLock.Wait(0);
-        if (!enteredLock)
+        if (!_connectLock.Wait(0))
         {
             return;
         }
@@ -94,9 +93,7 @@ public class Ably
         }
         finally
         {
-            // Lock release is skipped when the wait failed, because only the holder releases.
-            if (enteredLock)
-                _connectLock.Release();
+            _connectLock.Release();
         }
     }
 
@@ -234,7 +231,7 @@ public class Ably
 
     private static async Task<TokenDetails> GetToken()
     {
-        var body = (dynamic)new ExpandoObject();
+        dynamic body = new ExpandoObject();
         // Asks the backend to return token details rather than a token request.
         body.convert_token_request = true;
         var result = await AuthenticationManager.MetatronClient.GetCustomActionAsync("integration/ably", "token", body);
