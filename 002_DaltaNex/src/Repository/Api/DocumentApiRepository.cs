@@ -98,7 +98,7 @@ namespace DaltaNex.Repository.Api
             }
             // The activity id in the payload targets an existing activity record rather than
             // creating one.
-            var response = (dynamic)await ApiClient.PostAsync(DocumentStateEndpoint, data);
+            var response = await ApiClient.PostAsync(DocumentStateEndpoint, data);
             return JsonConvertUtil.JsonToModel<DocumentActivity>(response);
         }
 
@@ -107,12 +107,11 @@ namespace DaltaNex.Repository.Api
             dynamic data = new System.Dynamic.ExpandoObject();
             data.id = documentId;
 
-            var response = (dynamic)await ApiClient.GetCustomActionAsync(
+            string response = await ApiClient.GetCustomActionAsync(
                 ServiceEndpoint, "downloadUrl", data);
             // The custom-action response is the raw JSON string; the link sits in the Data field
             // of the envelope.
-            string url = (string)response;
-            return JsonConvertUtil.JsonToModel<ApiResponseData<string>>(url).Data;
+            return JsonConvertUtil.JsonToModel<ApiResponseData<string>>(response).Data;
         }
 
         public async Task<UploadFormResponse> GetUploadURL(string versionId)
@@ -122,10 +121,9 @@ namespace DaltaNex.Repository.Api
             // Upload forms are requested under the "/doc/" prefix.
             data.prefix = "/doc/";
 
-            var response = (dynamic)await ApiClient.GetCustomActionAsync(
+            string response = await ApiClient.GetCustomActionAsync(
                 ServiceEndpoint, "uploadForm",data);
-            string responseStr = (string)response;
-            return JsonConvertUtil.JsonToModel<ApiResponseData<UploadFormResponse>>(responseStr).Data;
+            return JsonConvertUtil.JsonToModel<ApiResponseData<UploadFormResponse>>(response).Data;
         }
 
         public async Task<Document> UpdateDocumentVersion(string documentId, string versionId)
@@ -148,7 +146,7 @@ namespace DaltaNex.Repository.Api
             dynamic data = new System.Dynamic.ExpandoObject();
             // Ids travel under the key "data"; an empty array is sent as is.
             data.data = activityIds;
-            var response = (dynamic)await ApiClient.GetCustomActionAsync(
+            var response = await ApiClient.GetCustomActionAsync(
                 DocumentStateEndpoint, "get_activity_array", data);
             
             return JsonConvertUtil.JsonToModel<ApiResponseData<IEnumerable<DocumentActivity>>>(response).Data;              
@@ -163,7 +161,7 @@ namespace DaltaNex.Repository.Api
             data.last_saved_user_id = userId;
             // Tells the service not to bump the modified timestamp for this metadata-only update.
             data.skip_modified_update = true;
-            var response = await ApiClient.PostAsync(ServiceEndpoint, data);
+            await ApiClient.PostAsync(ServiceEndpoint, data);
         }
     }
 }
