@@ -118,10 +118,10 @@ namespace DaltaNex.Encryption
             Config.ApiPublic = Hex.Decode(apiPky);
             // The agreement value is a signed big integer: it can be 33 bytes with a leading zero,
             // or shorter than 32 when its top bytes are zero.
-            byte[] retss = agree.CalculateAgreement(apiPubKey).ToByteArray();
+            byte[] agreement = agree.CalculateAgreement(apiPubKey).ToByteArray();
             // Keeps the last 32 bytes, so a 33-byte value loses its sign byte; shorter values are
             // kept as they are.
-            Config.ApiSecret = retss.Length > 32 ? retss.Skip(retss.Length - 32).ToArray() : retss;
+            Config.ApiSecret = agreement.Length > 32 ? agreement.Skip(agreement.Length - 32).ToArray() : agreement;
            return Config.ApiSecret;
         }
         
@@ -146,9 +146,9 @@ namespace DaltaNex.Encryption
                     _curveSpec.Curve.DecodePoint(Hex.Decode(device.ServerPublicKey)),
                     _curveSpec);
                 Config.ApiPublic = Hex.Decode(device.ServerPublicKey);
-                byte[] retss = agree.CalculateAgreement(apiPubKey).ToByteArray();
+                byte[] agreement = agree.CalculateAgreement(apiPubKey).ToByteArray();
                 // Trimmed the same way as in CreateSecretKey so both paths give the same secret.
-                Config.ApiSecret = retss.Length > 32 ? retss.Skip(retss.Length - 32).ToArray() : retss;
+                Config.ApiSecret = agreement.Length > 32 ? agreement.Skip(agreement.Length - 32).ToArray() : agreement;
                 Logger.Trace("Created SK for {device_id}", device.DeviceId);
                 device.SharedSecret = Hex.ToHexString(Config.ApiSecret);
                 // Only this path persists the secret; CreateSecretKey leaves it in memory only.

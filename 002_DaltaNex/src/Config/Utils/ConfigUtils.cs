@@ -189,7 +189,7 @@ namespace DaltaNex.Config.Utils
             try
             {
                 // Null members are left out, so they deserialise back to their defaults.
-                JsonSerializer JsonSerializer = new JsonSerializer
+                JsonSerializer serializer = new JsonSerializer
                 {
                     NullValueHandling = NullValueHandling.Ignore,
                     Formatting = Formatting.Indented
@@ -201,9 +201,8 @@ namespace DaltaNex.Config.Utils
                 // creates a new one.
                 System.IO.File.Delete(path);
                 using System.IO.StreamWriter streamWriter = new StreamWriter(path, false);
-                System.IO.TextWriter txtWriter = streamWriter;
-                using JsonWriter jsonWriter = new JsonTextWriter(txtWriter);
-                JsonSerializer.Serialize(jsonWriter, userConfig);
+                using JsonWriter jsonWriter = new JsonTextWriter(streamWriter);
+                serializer.Serialize(jsonWriter, userConfig);
             }
             catch (System.Exception e)
             {

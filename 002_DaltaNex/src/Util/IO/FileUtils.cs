@@ -15,7 +15,7 @@ namespace DaltaNex.Util.IO {
         public static string FindDocumentId(string document) {
             if (document.LastIndexOf('.') <= 0) return null;
             var result = document.Substring(0, document.LastIndexOf('.'));
-            return Guid.TryParse(result, out var parsedValue) ? result : null;
+            return Guid.TryParse(result, out _) ? result : null;
         }
 
         private static void CreateTempDirectory() =>

@@ -17,13 +17,13 @@ namespace DaltaNex.Util.Json {
         /// Each pair becomes its own one-property object, as in [{"k1":"v1"},{"k2":"v2"}].
         /// </summary>
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
-            var l = value as List<KeyValuePair<string, string>>;
+            var pairs = value as List<KeyValuePair<string, string>>;
             writer.WriteStartArray();
-            if (l != null)
-                foreach (var v in l) {
+            if (pairs != null)
+                foreach (var pair in pairs) {
                     writer.WriteStartObject();
-                    writer.WritePropertyName(v.Key);
-                    writer.WriteValue(v.Value);
+                    writer.WritePropertyName(pair.Key);
+                    writer.WriteValue(pair.Value);
                     writer.WriteEndObject();
                 }
 
